@@ -1,19 +1,20 @@
 using System;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace VelmeLia.Tests {
     public class EdrTunnelTests {
         [Fact]
-        public void DataPortIsRelayedThroughTheServerWebSocket() {
+        public async Task DataPortIsRelayedThroughTheServerWebSocket() {
             using (var server = new TlsWebSocketServer())
             using (new EdrTunnel("https://127.0.0.1:" + server.Port, "token", "device", "identity"))
             using (var client = new TcpClient("127.0.0.1", 31514)) {
                 NetworkStream stream = client.GetStream();
                 stream.Write(Encoding.ASCII.GetBytes("hello"), 0, 5);
-                Assert.True(server.Accepted.Wait(15000));
-                TlsWebSocketServer.Connection connection = server.Accepted.Result;
+                Assert.Same(server.Accepted, await Task.WhenAny(server.Accepted, Task.Delay(15000)));
+                TlsWebSocketServer.Connection connection = await server.Accepted;
                 Assert.Equal("/api/client/edr-tunnel/data", connection.Path);
                 Assert.Equal("Bearer token", connection.Headers["Authorization"]);
                 Assert.Equal("device", connection.Headers["X-VelmeLia-Device-Id"]);
