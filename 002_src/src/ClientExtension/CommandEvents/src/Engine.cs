@@ -84,9 +84,8 @@ namespace VelmeLia.CommandEvents {
                     { "id", id }, { "command", command["id"] }, { "event", name }, { "session", session }, { "user", user },
                     { "startedAt", Now() }, { "finishedAt", null }, { "state", "running" }, { "exitCode", null }
                 };
-                object arguments;
                 var process = new Process {
-                    StartInfo = new ProcessStartInfo((string)command["executable"], command.TryGetValue("arguments", out arguments) ? (string)arguments ?? "" : "") {
+                    StartInfo = new ProcessStartInfo((string)command["executable"], (string)command["arguments"]) {
                         UseShellExecute = false,
                         CreateNoWindow = true
                     },
