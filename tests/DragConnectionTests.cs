@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using VelmeLia.NativeDrag;
 using Xunit;
@@ -22,10 +20,8 @@ namespace VelmeLia.Tests {
                 Assert.Equal(Ticket, Encoding.ASCII.GetString(ticket.Item2));
 
                 connection.Send(1, Encoding.UTF8.GetBytes("ready"));
-                var watch = Stopwatch.StartNew();
-                while (drag.Status != "idle" && watch.ElapsedMilliseconds < 15000) Thread.Sleep(20);
+                EngineTests.Until(() => drag.Status == "idle");
                 Assert.True(drag.Ready);
-                Assert.Equal("idle", drag.Status);
 
                 connection.Send(1, Encoding.UTF8.GetBytes("hallo"));
                 Assert.Same(run, await Task.WhenAny(run, Task.Delay(15000)));

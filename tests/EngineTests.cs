@@ -30,10 +30,10 @@ namespace VelmeLia.Tests {
             return Directory.GetFiles(Runs, "*.json").Select(path => new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(path))).ToArray();
         }
 
-        private static void Until(Func<bool> condition) {
+        internal static void Until(Func<bool> condition, int milliseconds = 15000) {
             var watch = Stopwatch.StartNew();
             while (!condition()) {
-                Assert.True(watch.ElapsedMilliseconds < 15000, "timed out");
+                Assert.True(watch.ElapsedMilliseconds < milliseconds, "timed out");
                 Thread.Sleep(20);
             }
         }

@@ -75,25 +75,17 @@ namespace VelmeLia.Tests {
             Assert.False(intent.Requested);
         }
 
-        private static void Until(Func<bool> condition, int milliseconds) {
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition()) {
-                Assert.True(watch.ElapsedMilliseconds < milliseconds, "timed out");
-                Thread.Sleep(20);
-            }
-        }
-
         [Fact]
         public void TransitionsRepeatShutdownAndRetryUnacknowledgedStarts() {
             var sent = new List<string>();
             Func<string, bool> send = lifecycle => { lock (sent) { sent.Add(lifecycle); return sent.Count > 1; } };
             using (var loop = new PresenceTransitionLoop(send, null, () => 0UL)) {
                 loop.Set("started");
-                Until(() => { lock (sent) return sent.Count == 2; }, 9000);
+                EngineTests.Until(() => { lock (sent) return sent.Count == 2; }, 9000);
                 Thread.Sleep(300);
                 lock (sent) Assert.Equal(new[] { "started", "started" }, sent);
                 loop.Set("shutting_down");
-                Until(() => { lock (sent) return sent.Count == 4; }, 5000);
+                EngineTests.Until(() => { lock (sent) return sent.Count == 4; }, 5000);
                 lock (sent) Assert.Equal("shutting_down", sent[3]);
                 Assert.Throws<ArgumentException>(() => loop.Set("running"));
             }
@@ -107,7 +99,7 @@ namespace VelmeLia.Tests {
             using (var loop = new PresenceTransitionLoop(lifecycle => { lock (sent) sent.Add(lifecycle); return true; }, () => Interlocked.Increment(ref resumed), () => Volatile.Read(ref clock))) {
                 Volatile.Write(ref clock, 2000000UL);
                 loop.Set("shutdown_cancelled");
-                Until(() => { lock (sent) return sent.Count > 0; }, 5000);
+                EngineTests.Until(() => { lock (sent) return sent.Count > 0; }, 5000);
                 Assert.Equal(1, resumed);
                 lock (sent) Assert.Equal("started", sent[0]);
             }
