@@ -10,7 +10,7 @@ using System.Windows.Forms;
 
 namespace VelmeLia.ClipboardStreaming
 {
-    internal sealed class ClipboardMonitor : IDisposable
+    public sealed class ClipboardMonitor : IDisposable
     {
         // The clipboard owner must have a live message loop for delayed rendering.
         [DllImport("ole32.dll")] private static extern int OleInitialize(IntPtr p);
@@ -66,13 +66,13 @@ namespace VelmeLia.ClipboardStreaming
             }
         }
 
-        internal ClipboardMonitor(ClipboardProtocol protocol, Action<string> diagnostic)
+        public ClipboardMonitor(ClipboardProtocol protocol, Action<string> diagnostic)
         {
             this.protocol = protocol;
             this.diagnostic = diagnostic;
         }
 
-        internal void Start()
+        public void Start()
         {
             Thread thread = new Thread(delegate()
             {
