@@ -92,16 +92,19 @@ namespace VelmeLia.Tests {
         }
 
         [Fact]
-        public void SleepClockJumpReportsAResume() {
+        public void SleepClockJumpReportsAResumeAfterTheLastSet() {
             ulong clock = 0;
             var sent = new List<string>();
             int resumed = 0;
             using (var loop = new PresenceTransitionLoop(lifecycle => { lock (sent) sent.Add(lifecycle); return true; }, () => Interlocked.Increment(ref resumed), () => Volatile.Read(ref clock))) {
                 Volatile.Write(ref clock, 2000000UL);
-                loop.Set("shutdown_cancelled");
+                loop.Set("shutting_down");
                 EngineTests.Until(() => { lock (sent) return sent.Count > 0; }, 5000);
+                Assert.Equal(0, resumed);
+                lock (sent) Assert.Equal("shutting_down", sent[0]);
+                Volatile.Write(ref clock, 4000000UL);
+                EngineTests.Until(() => { lock (sent) return sent.Contains("started"); }, 5000);
                 Assert.Equal(1, resumed);
-                lock (sent) Assert.Equal("started", sent[0]);
             }
         }
     }

@@ -219,6 +219,7 @@ namespace VelmeLia {
         private void ReportShutdown() {
             lock (requestSync) {
                 if (System.Threading.Volatile.Read(ref disposed) != 0 || shuttingDown != 0) return;
+                sleepBias = ReadSleepBias();
                 System.Threading.Volatile.Write(ref shuttingDown, 1); System.Threading.Volatile.Write(ref cancellationPending, 0); System.Threading.Interlocked.Increment(ref lifecycleGeneration);
                 if (activeRequest != null) { try { activeRequest.Abort(); } catch { } }
             }

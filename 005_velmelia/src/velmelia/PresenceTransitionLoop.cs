@@ -34,6 +34,8 @@ namespace VelmeLia {
             if (value != "shutting_down" && value != "shutdown_cancelled" && value != "started") throw new ArgumentException("lifecycle");
             lock (sync) {
                 if (disposed || lifecycle == value) return;
+                // This state is newer than any sleep before it; only a later resume may replace it.
+                sleepBias = sleepClock();
                 lifecycle = value;
                 generation++;
                 timer.Change(0, Timeout.Infinite);

@@ -107,6 +107,7 @@ namespace VelmeLia {
         private void ReportShutdown() {
             lock (requestSync) {
                 if (Thread.VolatileRead(ref disposed) != 0 || shuttingDown != 0) return;
+                sleepBias = ReadSleepBias();
                 Thread.VolatileWrite(ref shuttingDown, 1);
                 Thread.VolatileWrite(ref cancellationPending, 0);
                 Interlocked.Increment(ref lifecycleGeneration);
