@@ -320,7 +320,8 @@ namespace VelmeLia {
                     succeeded = statusCode >= 200 && statusCode < 300;
                     lock (requestSync) if (succeeded && !shutdownHeartbeat && requestGeneration == lifecycleGeneration) { Interlocked.Exchange(ref startupAcknowledged, 1); if (cancellationHeartbeat) System.Threading.Volatile.Write(ref cancellationPending, 0); }
                 }
-            } catch { succeeded = false; }
+            } catch (System.Net.WebException error) { if (error.Response != null) error.Response.Dispose(); succeeded = false; }
+            catch { succeeded = false; }
             finally {
                 lock (requestSync) { activeRequest = null; Interlocked.Exchange(ref inFlight, 0); if (requestGeneration != System.Threading.Volatile.Read(ref lifecycleGeneration) && System.Threading.Volatile.Read(ref disposed) == 0) { try { timer.Change(0, Timeout.Infinite); } catch (ObjectDisposedException) { } } else ScheduleNext(succeeded); }
             }

@@ -225,7 +225,8 @@ namespace VelmeLia {
                         }
                     }
                 }
-            } catch { succeeded = false; }
+            } catch (WebException error) { if (error.Response != null) error.Response.Dispose(); succeeded = false; }
+            catch { succeeded = false; }
             finally {
                 lock (requestSync) {
                     activeRequest = null;
