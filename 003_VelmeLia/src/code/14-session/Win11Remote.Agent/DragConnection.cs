@@ -232,7 +232,7 @@ namespace VelmeLia.NativeDrag
                     }
                 }
             }
-            catch (OperationCanceledException) { }
+            catch (OperationCanceledException) { if (!lifetime.IsCancellationRequested) Error = "Zeitüberschreitung der Drag-Verbindung."; }
             catch (Exception e) { Error = e.Message; }
             finally { Dispose(); }
         }
