@@ -159,7 +159,12 @@ namespace VelmeLia.ClipboardStreaming
                     files = new ClipboardFiles(manifest,
                         delegate(int index) { return protocol.OpenRemote(id, index,
                             entries[index].Size); });
-                    lock (owners) owners.Add(new OfferOwner { Id = id, Files = files });
+                    lock (owners)
+                    {
+                        // Dispose may have cleared the owners while the retain was pending.
+                        if (lifetime.IsCancellationRequested) { files.Dispose(); Ignore(protocol.ReleaseAsync(id)); return; }
+                        owners.Add(new OfferOwner { Id = id, Files = files });
+                    }
                     files.Publish(delegate { return !lifetime.IsCancellationRequested &&
                         Interlocked.Read(ref generation) == change; });
                 }
