@@ -555,23 +555,23 @@ namespace VelmeLia
         private void Connect(object state)
         {
             if (Volatile.Read(ref disposed) != 0 || requested != null && changed != null) return;
-            EventWaitHandle opened = null, opened2 = null;
+            EventWaitHandle openedRequested = null, openedChanged = null;
             try {
-                opened = EventWaitHandle.OpenExisting(prefix + ".Requested", System.Security.AccessControl.EventWaitHandleRights.Modify);
-                opened2 = EventWaitHandle.OpenExisting(prefix + ".Changed", System.Security.AccessControl.EventWaitHandleRights.Modify);
+                openedRequested = EventWaitHandle.OpenExisting(prefix + ".Requested", System.Security.AccessControl.EventWaitHandleRights.Modify);
+                openedChanged = EventWaitHandle.OpenExisting(prefix + ".Changed", System.Security.AccessControl.EventWaitHandleRights.Modify);
                 lock (ready) {
                     if (disposed != 0) return;
-                    requested = opened;
-                    changed = opened2;
-                    opened2 = null;
-                    opened = null;
+                    requested = openedRequested;
+                    changed = openedChanged;
+                    openedChanged = null;
+                    openedRequested = null;
                     LastError = null;
                 }
             }
             catch (Exception error) { LastError = error.GetType().Name; }
             finally {
-                if (opened != null) opened.Dispose();
-                if (opened2 != null) opened2.Dispose();
+                if (openedRequested != null) openedRequested.Dispose();
+                if (openedChanged != null) openedChanged.Dispose();
             }
         }
 

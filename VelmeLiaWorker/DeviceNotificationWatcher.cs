@@ -205,9 +205,9 @@ namespace VelmeLia {
         }
 
         private void HandlePowerEvent(string provider, int eventId, long recordId) {
-            bool userProcessor = String.Equals(provider, "User32", StringComparison.OrdinalIgnoreCase) || String.Equals(provider, "Microsoft-Windows-User32", StringComparison.OrdinalIgnoreCase);
+            bool userProvider = String.Equals(provider, "User32", StringComparison.OrdinalIgnoreCase) || String.Equals(provider, "Microsoft-Windows-User32", StringComparison.OrdinalIgnoreCase);
             bool kernelShutdown = provider == "Microsoft-Windows-Kernel-General" && eventId == 13;
-            if (!kernelShutdown && (!userProcessor || (eventId != 1074 && eventId != 1075 && eventId != 1073))) return;
+            if (!kernelShutdown && (!userProvider || (eventId != 1074 && eventId != 1075 && eventId != 1073))) return;
             lock (requestSync) {
                 // Records not newer than the last one observed are ignored.
                 if (recordId <= lastPowerEventId || System.Threading.Volatile.Read(ref disposed) != 0) return;
@@ -370,8 +370,8 @@ namespace VelmeLia {
             DateTime time;
             if (provider == null || eventIdNode == null || created == null || !Int32.TryParse(eventIdNode.InnerText, out eventId) || !DateTime.TryParse(created.InnerText, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out time)) return null;
             string name = provider.InnerText;
-            bool userProcessor = String.Equals(name, "User32", StringComparison.OrdinalIgnoreCase) || String.Equals(name, "Microsoft-Windows-User32", StringComparison.OrdinalIgnoreCase);
-            if (!userProcessor || (eventId != 1074 && eventId != 1073 && eventId != 1075)) {
+            bool userProvider = String.Equals(name, "User32", StringComparison.OrdinalIgnoreCase) || String.Equals(name, "Microsoft-Windows-User32", StringComparison.OrdinalIgnoreCase);
+            if (!userProvider || (eventId != 1074 && eventId != 1073 && eventId != 1075)) {
                 if (!(name == "Microsoft-Windows-Kernel-Boot" && eventId == 27) &&
                     !(name == "Microsoft-Windows-Kernel-General" && eventId == 13) &&
                     !(name == "Microsoft-Windows-Kernel-Power" && (eventId == 41 || eventId == 42))) return null;

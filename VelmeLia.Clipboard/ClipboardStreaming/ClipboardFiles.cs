@@ -289,8 +289,8 @@ namespace VelmeLia.ClipboardStreaming
                 if (origin > 2) return unchecked((int)0x80030001);
                 lock (native.sync)
                 {
-                    long b = checked((origin == 0 ? 0 : origin == 1 ? native.offset : native.owner.Entries[native.index].Size) + offset);
-                    if (b < 0) return unchecked((int)0x80030001); native.offset = b; if (position != IntPtr.Zero) Marshal.WriteInt64(position, b); return 0;
+                    long next = checked((origin == 0 ? 0 : origin == 1 ? native.offset : native.owner.Entries[native.index].Size) + offset);
+                    if (next < 0) return unchecked((int)0x80030001); native.offset = next; if (position != IntPtr.Zero) Marshal.WriteInt64(position, next); return 0;
                 }
             }
             catch { return unchecked((int)0x80030001); }
@@ -388,20 +388,20 @@ namespace VelmeLia.ClipboardStreaming
             var list = new List<Entry>(); var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase); long total = 0;
             foreach (string line in manifest.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string[] x = line.TrimEnd('\r').Split('\t'); long size, modified = 0;
-                if ((x.Length != 3 && x.Length != 4) || (x[0] != "D" && x[0] != "F") || !long.TryParse(x[1], NumberStyles.None, CultureInfo.InvariantCulture, out size) || size < 0) throw new IOException("Ungültige Dateiliste.");
-                if (x.Length == 4 && (!long.TryParse(x[3], NumberStyles.None, CultureInfo.InvariantCulture, out modified) || modified < 0 || modified > DateTime.MaxValue.Ticks)) throw new IOException("Ungültiges Dateidatum.");
+                string[] fields = line.TrimEnd('\r').Split('\t'); long size, modified = 0;
+                if ((fields.Length != 3 && fields.Length != 4) || (fields[0] != "D" && fields[0] != "F") || !long.TryParse(fields[1], NumberStyles.None, CultureInfo.InvariantCulture, out size) || size < 0) throw new IOException("Ungültige Dateiliste.");
+                if (fields.Length == 4 && (!long.TryParse(fields[3], NumberStyles.None, CultureInfo.InvariantCulture, out modified) || modified < 0 || modified > DateTime.MaxValue.Ticks)) throw new IOException("Ungültiges Dateidatum.");
                 if (modified > 0 && modified < new DateTime(1601, 1, 1).Ticks) throw new IOException("Ungültiges Dateidatum.");
-                string path = Encoding.UTF8.GetString(Convert.FromBase64String(x[2])).Replace('/', '\\');
+                string path = Encoding.UTF8.GetString(Convert.FromBase64String(fields[2])).Replace('/', '\\');
                 if (path.Length == 0 || path.Length >= 260 || Path.IsPathRooted(path)) throw new IOException("Ungültiger oder zu langer Dateipfad.");
-                foreach (string p in path.Split('\\'))
+                foreach (string part in path.Split('\\'))
                 {
-                    string stem = p.Split('.')[0].TrimEnd(' ').ToUpperInvariant();
-                    if (p.Length == 0 || p == "." || p == ".." || p.TrimEnd(' ', '.') != p || p.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || stem == "CON" || stem == "PRN" || stem == "AUX" || stem == "NUL" || Regex.IsMatch(stem, "^(COM|LPT)[1-9¹²³]$")) throw new IOException("Ungültiger Dateiname.");
+                    string stem = part.Split('.')[0].TrimEnd(' ').ToUpperInvariant();
+                    if (part.Length == 0 || part == "." || part == ".." || part.TrimEnd(' ', '.') != part || part.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || stem == "CON" || stem == "PRN" || stem == "AUX" || stem == "NUL" || Regex.IsMatch(stem, "^(COM|LPT)[1-9¹²³]$")) throw new IOException("Ungültiger Dateiname.");
                 }
-                if (!paths.Add(path) || list.Count >= 5000 || (x[0] == "D" && size != 0)) throw new IOException("Ungültige Dateiliste.");
+                if (!paths.Add(path) || list.Count >= 5000 || (fields[0] == "D" && size != 0)) throw new IOException("Ungültige Dateiliste.");
                 total = checked(total + size); if (total > 107374182400L) throw new IOException("Dateiauswahl größer als 100 GB.");
-                list.Add(new Entry { Path = path, Size = size, Modified = modified, Directory = x[0] == "D" });
+                list.Add(new Entry { Path = path, Size = size, Modified = modified, Directory = fields[0] == "D" });
             }
             if (list.Count == 0) throw new IOException("Leere Dateiauswahl.");
             return list.ToArray();
@@ -411,7 +411,7 @@ namespace VelmeLia.ClipboardStreaming
         {
             thread = new Thread(() =>
             {
-                bool ole = false; Native d = null;
+                bool ole = false; Native published = null;
                 try
                 {
                     Marshal.ThrowExceptionForHR(OleInitialize(IntPtr.Zero)); ole = true;
@@ -434,8 +434,8 @@ namespace VelmeLia.ClipboardStreaming
                 catch (Exception x) { startupError = x; started.Set(); }
                 finally
                 {
-                    lock (lifecycle) { d = data; data = null; clipboardOwner = IntPtr.Zero; }
-                    if (d != null) { if (OleIsCurrentClipboard(d.Pointer) == 0) OleSetClipboard(IntPtr.Zero); d.Release(); }
+                    lock (lifecycle) { published = data; data = null; clipboardOwner = IntPtr.Zero; }
+                    if (published != null) { if (OleIsCurrentClipboard(published.Pointer) == 0) OleSetClipboard(IntPtr.Zero); published.Release(); }
                     if (dispatcher != null) dispatcher.Dispose();
                     if (ole) OleUninitialize();
                 }

@@ -108,38 +108,38 @@ namespace VelmeLia.ClipboardStreaming
             if(frame==null||frame.Length==0||frame.Length>MaxFrame)throw new IOException("Ungültige Dateinachricht.");
             using(MemoryStream stream=new MemoryStream(frame,false))using(BinaryReader r=new BinaryReader(stream,Encoding.UTF8))
             {
-                byte p=r.ReadByte();
-                if(p==Offer)
+                byte type=r.ReadByte();
+                if(type==Offer)
                 {
                     Guid id=GuidFrom(r);string text=r.ReadString();End(r);if(id==Guid.Empty)throw new IOException("Ungültige Dateiauswahl.");ClipboardFiles.Parse(text);if(Offered!=null)Offered(id,text);
                 }
-                else if(p==Clear){End(r);if(Cleared!=null)Cleared();}
-                else if(p==Preparing){End(r);if(PreparingFiles!=null)PreparingFiles();}
-                else if(p==Text)
+                else if(type==Clear){End(r);if(Cleared!=null)Cleared();}
+                else if(type==Preparing){End(r);if(PreparingFiles!=null)PreparingFiles();}
+                else if(type==Text)
                 {
                     string value=r.ReadString();End(r);if(Encoding.UTF8.GetByteCount(value)>1048576)throw new IOException("Zwischenablagetext ist zu groß.");if(TextReceived!=null)TextReceived(value);
                 }
-                else if(p==LockOffer||p==UnlockOffer)
+                else if(type==LockOffer||type==UnlockOffer)
                 {
                     Guid id=GuidFrom(r);End(r);lock(gate){SourceOffer offer;if(!offers.TryGetValue(id,out offer))throw new IOException("Dateiauswahl ist abgelaufen.");
-                    if(p==LockOffer){if(offer.Locks>=16)throw new IOException("Zu viele Dateivorgänge.");offer.Locks++;}
+                    if(type==LockOffer){if(offer.Locks>=16)throw new IOException("Zu viele Dateivorgänge.");offer.Locks++;}
                     else if(offer.Locks>0)offer.Locks--;else throw new IOException("Ungültige Freigabe.");}
                 }
-                else if(p==Data||p==Error)
+                else if(type==Data||type==Error)
                 {
                     long id=r.ReadInt64();PendingRead read;lock(gate)if(!pending.TryGetValue(id,out read))return;
-                    if(p==Error){string message=r.ReadString();End(r);lock(gate)pending.Remove(id);read.Completion.TrySetException(new IOException(message));return;}
+                    if(type==Error){string message=r.ReadString();End(r);lock(gate)pending.Remove(id);read.Completion.TrySetException(new IOException(message));return;}
                     int length=r.ReadInt32(),offset=r.ReadInt32(),count=r.ReadInt32();
                     if(length!=read.Length||offset!=read.Received||count<1||count>32768||count>length-offset||frame.Length-stream.Position!=count){read.Completion.TrySetException(new IOException("Unvollständiger Dateiblock."));throw new IOException("Ungültiger Dateiblock.");}
                     if(read.Bytes==null)read.Bytes=new byte[length];byte[] part=r.ReadBytes(count);Buffer.BlockCopy(part,0,read.Bytes,offset,count);read.Received+=count;Interlocked.Add(ref ReceivedContentBytes,count);
                     if(read.Received==length){lock(gate)pending.Remove(id);read.Completion.TrySetResult(read.Bytes);}
                 }
-                else if(p==Close)
+                else if(type==Close)
                 {
                     Guid id=GuidFrom(r);End(r);SourceStream closed=null;lock(gate){if(sources.TryGetValue(id,out closed))sources.Remove(id);if(closedStreams.Add(id))closedOrder.Enqueue(id);while(closedOrder.Count>1024)closedStreams.Remove(closedOrder.Dequeue());}
                     if(closed!=null)closed.Dispose();
                 }
-                else if(p==Read)
+                else if(type==Read)
                 {
                     Guid offerId=GuidFrom(r),streamId=GuidFrom(r);long requestId=r.ReadInt64();int index=r.ReadInt32();long offset=r.ReadInt64();int count=r.ReadInt32();End(r);
                     if(requestId<=0||streamId==Guid.Empty||count<1||count>BlockSize||offset<0)throw new IOException("Ungültige Dateianforderung.");
