@@ -523,7 +523,7 @@ namespace VelmeLia
     public sealed class SessionPowerRelay : IDisposable
     {
         private readonly string prefix;
-        private readonly Thread thread = null;
+        private readonly Thread thread;
         private readonly Timer reconnect;
         private EventWaitHandle requested;
         private EventWaitHandle changed;

@@ -57,8 +57,7 @@ namespace VelmeLia {
         private uint OnNotification(IntPtr handle, IntPtr context, uint action, IntPtr data, uint size) {
             try {
                 if (action < 7 || action > 9 || data == IntPtr.Zero || size < 10 || Marshal.ReadInt32(data) != 2) return 0;
-                string symbolic = Marshal.PtrToStringUni(IntPtr.Add(data, 8), (int)Math.Min(200, (size - 8) / 2));
-                string identifier = symbolic.TrimEnd('\0');
+                string identifier = Marshal.PtrToStringUni(IntPtr.Add(data, 8), (int)Math.Min(200, (size - 8) / 2)).TrimEnd('\0');
                 if (!identifier.StartsWith("USB\\", StringComparison.OrdinalIgnoreCase) && !identifier.StartsWith("USBSTOR\\", StringComparison.OrdinalIgnoreCase)) return 0;
                 lock (sync) {
                     if (disposed) return 0;

@@ -70,34 +70,31 @@ namespace VelmeLia
         {
             using (var cancel = CancellationTokenSource.CreateLinkedTokenSource(stopping.Token))
             {
-                var state = new {
-                    Client = client,
-                    Socket = new ClientWebSocket()
-                };
+                var socket = new ClientWebSocket();
                 try
                 {
-                    state.Socket.Options.SetRequestHeader("Authorization", "Bearer " + token);
-                    state.Socket.Options.SetRequestHeader("X-VelmeLia-Device-Id", deviceId);
-                    state.Socket.Options.SetRequestHeader("X-VelmeLia-Device-Identity", identity);
-                    state.Socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(25);
-                    state.Socket.Options.Proxy = WebRequest.DefaultWebProxy;
+                    socket.Options.SetRequestHeader("Authorization", "Bearer " + token);
+                    socket.Options.SetRequestHeader("X-VelmeLia-Device-Id", deviceId);
+                    socket.Options.SetRequestHeader("X-VelmeLia-Device-Identity", identity);
+                    socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(25);
+                    socket.Options.Proxy = WebRequest.DefaultWebProxy;
                     using (cancel.Token.Register(() =>
                     {
-                        try { state.Client.Close(); state.Socket.Abort(); }
+                        try { client.Close(); socket.Abort(); }
                         catch { }
                     }))
                     {
                         cancel.CancelAfter(TimeSpan.FromSeconds(15));
-                        await state.Socket.ConnectAsync(new Uri(endpoint, "/api/client/edr-tunnel/" + channel), cancel.Token).ConfigureAwait(false);
+                        await socket.ConnectAsync(new Uri(endpoint, "/api/client/edr-tunnel/" + channel), cancel.Token).ConfigureAwait(false);
                         cancel.CancelAfter(channel == "enrollment" ? TimeSpan.FromSeconds(115) : Timeout.InfiniteTimeSpan);
-                        var upload = Upload(state.Client, state.Socket, cancel.Token);
-                        var download = Download(state.Client, state.Socket, cancel.Token);
+                        var upload = Upload(client, socket, cancel.Token);
+                        var download = Download(client, socket, cancel.Token);
                         await Task.WhenAny(upload, download).ConfigureAwait(false);
                         cancel.Cancel();
                         try { await Task.WhenAll(upload, download).ConfigureAwait(false); } catch { }
                     }
                 }
-                finally { state.Socket.Dispose(); }
+                finally { socket.Dispose(); }
             }
         }
         private static async Task Upload(TcpClient client, ClientWebSocket ws, CancellationToken cancel)

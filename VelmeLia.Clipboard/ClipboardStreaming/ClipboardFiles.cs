@@ -66,22 +66,22 @@ namespace VelmeLia.ClipboardStreaming
 
         static IntPtr Thunk(Delegate d)
         {
-            if (d is OperationEnd) return Marshal.GetFunctionPointerForDelegate((OperationEnd)(object)d);
-            if (d is Query) return Marshal.GetFunctionPointerForDelegate((Query)(object)d);
-            if (d is One) return Marshal.GetFunctionPointerForDelegate((One)(object)d);
-            if (d is Two) return Marshal.GetFunctionPointerForDelegate((Two)(object)d);
-            if (d is Three) return Marshal.GetFunctionPointerForDelegate((Three)(object)d);
-            if (d is Four) return Marshal.GetFunctionPointerForDelegate((Four)(object)d);
-            if (d is EnumNext) return Marshal.GetFunctionPointerForDelegate((EnumNext)(object)d);
-            if (d is WithInt) return Marshal.GetFunctionPointerForDelegate((WithInt)(object)d);
-            if (d is Advise) return Marshal.GetFunctionPointerForDelegate((Advise)(object)d);
-            if (d is EnumFormats) return Marshal.GetFunctionPointerForDelegate((EnumFormats)(object)d);
-            if (d is StreamIO) return Marshal.GetFunctionPointerForDelegate((StreamIO)(object)d);
-            if (d is Seek) return Marshal.GetFunctionPointerForDelegate((Seek)(object)d);
-            if (d is Size) return Marshal.GetFunctionPointerForDelegate((Size)(object)d);
-            if (d is Copy) return Marshal.GetFunctionPointerForDelegate((Copy)(object)d);
-            if (d is Region) return Marshal.GetFunctionPointerForDelegate((Region)(object)d);
-            if (d is Stat) return Marshal.GetFunctionPointerForDelegate((Stat)(object)d);
+            if (d is OperationEnd) return Marshal.GetFunctionPointerForDelegate((OperationEnd)d);
+            if (d is Query) return Marshal.GetFunctionPointerForDelegate((Query)d);
+            if (d is One) return Marshal.GetFunctionPointerForDelegate((One)d);
+            if (d is Two) return Marshal.GetFunctionPointerForDelegate((Two)d);
+            if (d is Three) return Marshal.GetFunctionPointerForDelegate((Three)d);
+            if (d is Four) return Marshal.GetFunctionPointerForDelegate((Four)d);
+            if (d is EnumNext) return Marshal.GetFunctionPointerForDelegate((EnumNext)d);
+            if (d is WithInt) return Marshal.GetFunctionPointerForDelegate((WithInt)d);
+            if (d is Advise) return Marshal.GetFunctionPointerForDelegate((Advise)d);
+            if (d is EnumFormats) return Marshal.GetFunctionPointerForDelegate((EnumFormats)d);
+            if (d is StreamIO) return Marshal.GetFunctionPointerForDelegate((StreamIO)d);
+            if (d is Seek) return Marshal.GetFunctionPointerForDelegate((Seek)d);
+            if (d is Size) return Marshal.GetFunctionPointerForDelegate((Size)d);
+            if (d is Copy) return Marshal.GetFunctionPointerForDelegate((Copy)d);
+            if (d is Region) return Marshal.GetFunctionPointerForDelegate((Region)d);
+            if (d is Stat) return Marshal.GetFunctionPointerForDelegate((Stat)d);
             throw new NotSupportedException("Unknown COM ABI delegate.");
         }
         static IntPtr Table(params Delegate[] methods)
@@ -270,7 +270,7 @@ namespace VelmeLia.ClipboardStreaming
                     {
                         if (native.owner.Cancelled) return unchecked((int)0x800704C7);
                         int n = native.file.Read(block, 0, (int)Math.Min(count - total, (uint)block.Length)); if (n == 0) break;
-                                                Marshal.Copy(block, 0, new IntPtr(bytes.ToInt64() + total), n);
+                        Marshal.Copy(block, 0, new IntPtr(bytes.ToInt64() + total), n);
                         native.offset += n; total += (uint)n;
                         if (done != IntPtr.Zero) Marshal.WriteInt32(done, (int)total);
                     }
@@ -360,7 +360,7 @@ namespace VelmeLia.ClipboardStreaming
         public readonly Entry[] Entries;
         public int ActiveStreams { get { return Volatile.Read(ref activeStreams); } }
         public volatile bool Requested, Cancelled, Delivered;
-        public System.Action<bool> OperationChanged;
+        public Action<bool> OperationChanged;
         public uint Sequence { get; private set; }
         Thread thread;
         Control dispatcher;

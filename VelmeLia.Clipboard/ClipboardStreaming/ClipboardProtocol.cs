@@ -189,9 +189,9 @@ namespace VelmeLia.ClipboardStreaming
                 }
                 for(int start=0;start<count;start+=32768)
                 {
-                    int take=Math.Min(32768,count-start);byte[] bytes=data;int start2=start,Count=take;
+                    int take=Math.Min(32768,count-start);
                     source.Lifetime.Token.ThrowIfCancellationRequested();
-                    await Send(Data,delegate(BinaryWriter w){w.Write(requestId);w.Write(count);w.Write(start2);w.Write(Count);w.Write(bytes,start2,Count);}).ConfigureAwait(false);
+                    await Send(Data,delegate(BinaryWriter w){w.Write(requestId);w.Write(count);w.Write(start);w.Write(take);w.Write(data,start,take);}).ConfigureAwait(false);
                 }
                 Interlocked.Add(ref SentContentBytes,count);
             }
@@ -204,11 +204,11 @@ namespace VelmeLia.ClipboardStreaming
         }
         internal async Task<byte[]> Request(Guid offer,Guid stream,int index,long offset,int length,CancellationToken cancellation)
         {
-            cancellation.ThrowIfCancellationRequested();CancellationToken channel=lifetime.Token;channel.ThrowIfCancellationRequested();long id=Interlocked.Increment(ref nextRequest);
+            cancellation.ThrowIfCancellationRequested();lifetime.Token.ThrowIfCancellationRequested();long id=Interlocked.Increment(ref nextRequest);
             PendingRead read=new PendingRead{Length=length,Stream=stream};lock(gate){if(pending.Count>=32)throw new IOException("Zu viele Dateianforderungen.");pending.Add(id,read);}
             using(CancellationTokenSource linked=CancellationTokenSource.CreateLinkedTokenSource(cancellation,lifetime.Token))
             {
-                linked.CancelAfter(TimeSpan.FromSeconds(180));CancellationToken token=linked.Token;using(token.Register(delegate{read.Completion.TrySetCanceled();}))
+                linked.CancelAfter(TimeSpan.FromSeconds(180));using(linked.Token.Register(delegate{read.Completion.TrySetCanceled();}))
                 {
                 try
                 {
