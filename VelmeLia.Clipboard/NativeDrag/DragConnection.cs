@@ -214,7 +214,7 @@ namespace VelmeLia.NativeDrag
                         {
                             result = await socket.ReceiveAsync(new ArraySegment<byte>(chunk), lifetime.Token).ConfigureAwait(false);
                             if (result.MessageType == WebSocketMessageType.Close) return;
-                            if (message.Length + result.Count > 2 * 1024 * 1024 + 17) throw new IOException("Drag-Nachricht zu groß.");
+                            if (message.Length + result.Count > ClipboardProtocol.MaxFrame + 17) throw new IOException("Drag-Nachricht zu groß.");
                             message.Write(chunk, 0, result.Count);
                         } while (!result.EndOfMessage);
                         byte[] data = message.ToArray();
